@@ -18,4 +18,18 @@ namespace ModbusApp2
     {
         En, Cs
     }
+
+    public enum ModbusFunction
+    {
+        ReadCoilStatus = 1, ReadInputStatus = 2, ReadHoldingRegisters = 3, ReadInputRegisters = 4,
+        WriteSingleOutputBit = 5, WriteSingleRegister = 6, WriteMultipleCoils = 15, WriteMultipleRegisters = 16
+    }
+
+    /// <summary>
+    /// Bus parity codes as stored in DeviceConfig.BusParity (see Settings.parityToString).
+    /// </summary>
+    public static class Parity
+    {
+        public const int None = 0;
+    }
 }

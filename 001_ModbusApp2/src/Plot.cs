@@ -51,8 +51,8 @@ namespace ModbusApp2
         {
             InitializeComponent();
 
-            Title = Settings.language == Settings.Language.English ? "ModBus Logger::Current values and plot" : "ModBus Logger::Graf aktuálních hodnot";
-            label.Content = Settings.language == Settings.Language.English ? "Values will be updated with the next log" : "Hodnoty budou aktualizovány při dalším logu";
+            Title = Settings.language == ModbusApp2.Language.En ? "ModBus Logger::Current values and plot" : "ModBus Logger::Graf aktuálních hodnot";
+            label.Content = Settings.language == ModbusApp2.Language.En ? "Values will be updated with the next log" : "Hodnoty budou aktualizovány při dalším logu";
 
             colorStash.Add(Brushes.Black);
             colorStash.Add(Brushes.Green);

@@ -14,11 +14,11 @@ namespace ModbusApp2
             InitializeComponent();
             // These texts are fixed at construction, so a later language change does not affect an
             // open editor.
-            this.Title = Settings.language == ModbusDriver2.Language.En ? "Edit slave device" : "Editovat slave zařízení";
-            this.lblAddress.Content = Settings.language == ModbusDriver2.Language.En ? "Address (dec):" : "Adresa (dec):";
-            this.lblName.Content = Settings.language == ModbusDriver2.Language.En ? "Name:" : "Název:";
-            this.btnBack.Content = Settings.language == ModbusDriver2.Language.En ? "Back" : "Zpět";
-            this.chkUse.Content = Settings.language == ModbusDriver2.Language.En ? "Use this device" : "Používat toto zařízení";
+            this.Title = Settings.language == ModbusApp2.Language.En ? "Edit slave device" : "Editovat slave zařízení";
+            this.lblAddress.Content = Settings.language == ModbusApp2.Language.En ? "Address (dec):" : "Adresa (dec):";
+            this.lblName.Content = Settings.language == ModbusApp2.Language.En ? "Name:" : "Název:";
+            this.btnBack.Content = Settings.language == ModbusApp2.Language.En ? "Back" : "Zpět";
+            this.chkUse.Content = Settings.language == ModbusApp2.Language.En ? "Use this device" : "Používat toto zařízení";
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace ModbusApp2
             byte num;
             if (!byte.TryParse(this.txtAddress.Text, out num))
             {
-                MessageBox.Show(Settings.language == ModbusDriver2.Language.En ? "Address must be a number from 0 to 254" : "Adresa musí být číslo od 0 do 254");
+                MessageBox.Show(Settings.language == ModbusApp2.Language.En ? "Address must be a number from 0 to 254" : "Adresa musí být číslo od 0 do 254");
                 return;
             }
             this.DialogResult = true;

@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Diagnostics;
 using System.Globalization;
-using ModbusApp2.Properties;
 
 namespace ModbusApp2 {
     public partial class ValueEditor : Window {
@@ -43,14 +42,14 @@ namespace ModbusApp2 {
             Stopbits = stopbits;
             InitializeComponent();
 
-            this.Title = Settings.language== Settings.Language.en ? "Edit value" : "Editovat vyčítanou hodnotu";
-            lblAddressHex.Content = Settings.language == Settings.Language.en ? "Address (hex)" : "Adresa (hex)";
-            lblBlockIndex.Content = Settings.language == Settings.Language.en ? "Block index" : "Index bloku";
-            lblName.Content = Settings.language == Settings.Language.en ? "Name" : "Název";
-            lblType.Content = Settings.language == Settings.Language.en ? "Type" : "Typ";
-            btnBack.Content = Settings.language == Settings.Language.en ? "Back" : "Zpět";
-            btnTest.Content = Settings.language == Settings.Language.en ? "Read" : "Vyčíst";
-            lblExpr.Content = Settings.language == Settings.Language.en ? "Expression (with variable x)" : "Výpočet (s proměnnou x)";
+            this.Title = Settings.language== ModbusApp2.Language.En ? "Edit value" : "Editovat vyčítanou hodnotu";
+            lblAddressHex.Content = Settings.language == ModbusApp2.Language.En ? "Address (hex)" : "Adresa (hex)";
+            lblBlockIndex.Content = Settings.language == ModbusApp2.Language.En ? "Block index" : "Index bloku";
+            lblName.Content = Settings.language == ModbusApp2.Language.En ? "Name" : "Název";
+            lblType.Content = Settings.language == ModbusApp2.Language.En ? "Type" : "Typ";
+            btnBack.Content = Settings.language == ModbusApp2.Language.En ? "Back" : "Zpět";
+            btnTest.Content = Settings.language == ModbusApp2.Language.En ? "Read" : "Vyčíst";
+            lblExpr.Content = Settings.language == ModbusApp2.Language.En ? "Expression (with variable x)" : "Výpočet (s proměnnou x)";
             chkReverseRegisters.Content = Settings.Translate("Reverse ord.of regs");
             chkReverseBytes.Content = Settings.Translate("Reverse ord.of bytes in reg");
             byteOrderingTooltip.ToolTip = Settings.Translate("Normal byte ordering from least significant is \"Reg0-LSB Reg0-MSB Reg1-LSB Reg1-MSB...\". You can reverse register precedence or LSB/MSB precedence or both");
@@ -116,7 +115,7 @@ namespace ModbusApp2 {
                     // For Bit values the address is a plain decimal index. NumberStyles.None
                     // rejects signs, spaces and hex.
                     if (!ushort.TryParse(txtOffset.Text, NumberStyles.None, CultureInfo.InvariantCulture, out bitofs)) {
-                        MessageBox.Show(Settings.language == Settings.Language.en ? "Field \"Address\" must be a number" : "Pole \"Adresa\" musí být číslo");
+                        MessageBox.Show(Settings.language == ModbusApp2.Language.En ? "Field \"Address\" must be a number" : "Pole \"Adresa\" musí být číslo");
                         return false;
                     }
                     // The bit index is checked against the block's address range, not against a
@@ -134,7 +133,7 @@ namespace ModbusApp2 {
                     ushort offset;
                     // Other types take a hex address, limited to 0000 to FFFF by the ushort parse.
                     if (!ushort.TryParse(txtOffset.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out offset)) {
-                        MessageBox.Show(Settings.language == Settings.Language.en ? "Field \"Address\" must be a number in hexadecimal notation from 0000 to FFFF" : "Pole \"Adresa\" musí být číslo v hexadecimálním zápisu od 0000 do FFFF");
+                        MessageBox.Show(Settings.language == ModbusApp2.Language.En ? "Field \"Address\" must be a number in hexadecimal notation from 0000 to FFFF" : "Pole \"Adresa\" musí být číslo v hexadecimálním zápisu od 0000 do FFFF");
                         return false;
                     }
 
@@ -149,12 +148,12 @@ namespace ModbusApp2 {
                     bool blockHoldingReg;
 
                     if (!GetJobParams(blockind, out slaveAddress, out blockStart, out blockCnt, out blockBaud, out blockHoldingReg)) {
-                        MessageBox.Show(Settings.language == Settings.Language.en ? "Block of index " + blockind + " doesn't exist" : "Blok s indexem " + blockind + " neexistuje");
+                        MessageBox.Show(Settings.language == ModbusApp2.Language.En ? "Block of index " + blockind + " doesn't exist" : "Blok s indexem " + blockind + " neexistuje");
                         return false;
                     }
 
                     if (!RegistersInBlock(regaddr, regcnt, blockStart, blockCnt)) {
-                        MessageBox.Show(string.Format(Settings.language == Settings.Language.en ? "Parent block, spanning from 0x{1:X4} to 0x{2:X4}, doesn't cover registers for the specified value (from 0x{3:X4} to 0x{4:X4})." : "Nadřazený blok, rozkládající se od 0x{1:X4} do 0x{2:X4}, nepokrývá registry pro zadanou hodnotu (od 0x{3:X4} do 0x{4:X4}).", blockind,
+                        MessageBox.Show(string.Format(Settings.language == ModbusApp2.Language.En ? "Parent block, spanning from 0x{1:X4} to 0x{2:X4}, doesn't cover registers for the specified value (from 0x{3:X4} to 0x{4:X4})." : "Nadřazený blok, rozkládající se od 0x{1:X4} do 0x{2:X4}, nepokrývá registry pro zadanou hodnotu (od 0x{3:X4} do 0x{4:X4}).", blockind,
                             blockStart, blockStart + blockCnt - 1, regaddr, regaddr + regcnt - 1), "", MessageBoxButton.OK);
 
                         return false;
@@ -236,7 +235,7 @@ namespace ModbusApp2 {
             // This parse follows Validate, which has already accepted the hex address.
             int offset = ushort.Parse(txtOffset.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
             if (!GetJobParams(blockindex, out this.Slave, out this.RegStart, out totalRegCnt, out this.Baudrate, out this.HoldingReg)){
-                MessageBox.Show(Settings.language == Settings.Language.en ? "Block cannot be read. Check the block's parameters and bus parameters" : "Nelze vyčíst blok. Zkontrolujte nastavení");
+                MessageBox.Show(Settings.language == ModbusApp2.Language.En ? "Block cannot be read. Check the block's parameters and bus parameters" : "Nelze vyčíst blok. Zkontrolujte nastavení");
                 return;
             }
 
@@ -277,7 +276,7 @@ namespace ModbusApp2 {
                     RefreshTestBox();
                 } else {
                     recBytes = null;
-                    MessageBox.Show(Settings.language == Settings.Language.en ? @"Datalogger cannot read the slave value. Check that the slave is connected. Also check that register block is set up correctly" : @"Datalogger nemůže vyčíst hodnotu ze zařízení. Zkontrolujte, zda je zařízení připojené. Zároveň zkontrolujte, zda je správně nastaven vyčítaný blok registrů");
+                    MessageBox.Show(Settings.language == ModbusApp2.Language.En ? @"Datalogger cannot read the slave value. Check that the slave is connected. Also check that register block is set up correctly" : @"Datalogger nemůže vyčíst hodnotu ze zařízení. Zkontrolujte, zda je zařízení připojené. Zároveň zkontrolujte, zda je správně nastaven vyčítaný blok registrů");
                 }
 
             } else {
@@ -287,7 +286,7 @@ namespace ModbusApp2 {
                 // treated as a failed read.
                 if (recBytes == null || recBytes.Length != workRegCount * 2) {
                     recBytes = null;
-                    MessageBox.Show(Settings.language == Settings.Language.en ? @"Datalogger cannot read the slave value. Check that the slave is connected. Also check that register block is set up correctly" : @"Datalogger nemůže vyčíst hodnotu ze zařízení. Zkontrolujte, zda je zařízení připojené. Zároveň zkontrolujte, zda je správně nastaven vyčítaný blok registrů");
+                    MessageBox.Show(Settings.language == ModbusApp2.Language.En ? @"Datalogger cannot read the slave value. Check that the slave is connected. Also check that register block is set up correctly" : @"Datalogger nemůže vyčíst hodnotu ze zařízení. Zkontrolujte, zda je zařízení připojené. Zároveň zkontrolujte, zda je správně nastaven vyčítaný blok registrů");
                 } else {
                     // Cuts the value out of the whole block read. The register offset from the
                     // block start is doubled into bytes. With a block start of 0x0010 and a value
@@ -300,7 +299,7 @@ namespace ModbusApp2 {
 
         private bool GetCustomByteOrder(int expectedPositionCount, out int[] order) {
             Action<string, string> errorHandler = (cz, en) => {
-                MessageBox.Show((Settings.language == Settings.Language.en ? en : cz), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show((Settings.language == ModbusApp2.Language.En ? en : cz), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             };
             // Positions are separated by spaces. Repeated spaces do not create empty fields.
             string[] fields = txtLayout.Text.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
@@ -373,7 +372,7 @@ namespace ModbusApp2 {
                     Debug.Assert(recBytes.Length % 2 == 0);
 
                     var measureRecord = new StringBuilder();
-                    measureRecord.Append((Settings.language == Settings.Language.en ? "Register values" : "Obsah registrů") + ": ");
+                    measureRecord.Append((Settings.language == ModbusApp2.Language.En ? "Register values" : "Obsah registrů") + ": ");
                     for (int i = 0; i < recBytes.Length; i += 2) {
                         // Each register is shown high byte first, as it arrived on the bus.
                         UInt16 iVal = (UInt16)(recBytes[i] << 8 | recBytes[i + 1]);
@@ -389,12 +388,12 @@ namespace ModbusApp2 {
                         // the current checkbox state.
                         orderedBytes = GetLayout().OrderBytesToLittleEndian(recBytes);
 
-                        txbReadoutOrdered.Text = (Settings.language == Settings.Language.en ? "Bytes after ordering (LSB->MSB)" : "Byty po seřazení (LSB->MSB)") + ": " + ByteListToString(orderedBytes);
+                        txbReadoutOrdered.Text = (Settings.language == ModbusApp2.Language.En ? "Bytes after ordering (LSB->MSB)" : "Byty po seřazení (LSB->MSB)") + ": " + ByteListToString(orderedBytes);
 
                         DeviceConfig_Value_v2 val = new DeviceConfig_Value_v2();
                         val.LoadForm(this);
                         var result = Convert.ToSingle(DataTypes.ConvertBytesToValue(val, orderedBytes));
-                        txbReadoutValue.Text = (Settings.language == Settings.Language.en ? "Value" : "Hodnota") + ": " + result.ToString();
+                        txbReadoutValue.Text = (Settings.language == ModbusApp2.Language.En ? "Value" : "Hodnota") + ": " + result.ToString();
 
                         Single fVal = Convert.ToSingle(result);
                         string expr = txtExpression.Text;
@@ -405,11 +404,11 @@ namespace ModbusApp2 {
                             // Every letter x in the expression is replaced with the value text.
                             // The invariant culture keeps the decimal point a period, which NCalc
                             // parses.
-                            Expression ex = new Expression(expr.Replace(@"x", fVal.ToString(CultureInfo.InvariantCulture)));
+                            NCalc.Expression ex = new NCalc.Expression(expr.Replace(@"x", fVal.ToString(CultureInfo.InvariantCulture)));
                             //evaluate the expression
-                            txbReadoutExpression.Text = (Settings.language == Settings.Language.en ? "Expression result" : "Výsledek výpočtu") + ": " + ex.Evaluate().ToString();
+                            txbReadoutExpression.Text = (Settings.language == ModbusApp2.Language.En ? "Expression result" : "Výsledek výpočtu") + ": " + ex.Evaluate().ToString();
                         } catch {
-                            txbReadoutExpression.Text = Settings.language == Settings.Language.en ? "Expression result: Error" : "Výsledek výpočtu: Chyba";
+                            txbReadoutExpression.Text = Settings.language == ModbusApp2.Language.En ? "Expression result: Error" : "Výsledek výpočtu: Chyba";
                         }
                     }
                 }
@@ -435,13 +434,13 @@ namespace ModbusApp2 {
                     expr.Visibility = Visibility.Collapsed;
                     lblHexPrefix.Visibility = Visibility.Collapsed;
                     trueFalseLabels.Visibility = Visibility.Visible;
-                    lblAddressHex.Content = (Settings.language == Settings.Language.en ? "Bit index [First=0]" : "Index bitu [První=0]");
+                    lblAddressHex.Content = (Settings.language == ModbusApp2.Language.En ? "Bit index [First=0]" : "Index bitu [První=0]");
                 }else {
                     ordering.Visibility = Visibility.Visible;
                     expr.Visibility = Visibility.Visible;
                     lblHexPrefix.Visibility = Visibility.Visible;
                     trueFalseLabels.Visibility = Visibility.Collapsed;
-                    lblAddressHex.Content = (Settings.language == Settings.Language.en ? "Address (hex)" : "Adresa (hex)");
+                    lblAddressHex.Content = (Settings.language == ModbusApp2.Language.En ? "Address (hex)" : "Adresa (hex)");
                 }
                 // With no removed items this is the first selection, so the address box is
                 // cleared. Later type changes keep what the user typed.

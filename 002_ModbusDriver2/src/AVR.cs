@@ -65,13 +65,13 @@ namespace ModbusDriver2
         }
 
         //Sequnce of bytes in little-endian order, indicating some piece of data
-        public static byte[] ToBytes(uint x)
+        public static byte[] ToBytes(this uint x)
         {
             var bytes = BitConverter.GetBytes((UInt32)x);
             var LEbytes = (!BitConverter.IsLittleEndian) ? bytes.Reverse().ToArray() : bytes;
             return LEbytes;
         }
-        public static byte[] ToBytes(byte x)
+        public static byte[] ToBytes(this byte x)
         {
             return new byte[] { x };
         }

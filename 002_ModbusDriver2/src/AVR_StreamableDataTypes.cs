@@ -1,11 +1,7 @@
-using System.Collections.Generic;
-
 namespace ModbusDriver2
 {
     /// <summary>
     /// Run mode shared by the streamable types.
     /// </summary>
     public enum RunState { Stopped, Started, Auto };
-
-    public delegate void FrameDetectedDelegate(bool valid, List<byte> data);
 }
