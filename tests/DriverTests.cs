@@ -167,6 +167,15 @@ namespace ModbusTests
             driver.Close();
         }
 
+        [Fact]
+        public void MultipleRegisterWrite()
+        {
+            var driver = Connect();
+            Assert.True(driver.modbus.WriteRegMultiple(1, 20, new uint[] { 1, 0x0302, 0xFFFF }, 9600, 500));
+            Assert.Equal(new byte[] { 0, 1, 3, 2, 0xFF, 0xFF }, driver.modbus.ReadReg(1, 20, 3, 9600, 500));
+            driver.Close();
+        }
+
         //A Modbus RTU frame with its CRC, low byte first
         static byte[] Rtu(params byte[] frame)
         {
@@ -260,6 +269,67 @@ namespace ModbusTests
             Assert.Equal("Kotel", AVR.ToString(AVR.ToBytes("Kotel")));
             Assert.Equal(0x0201u, AVR.ToUInt(new byte[] { 9, 1, 2, 0, 0 }, 1));
             Assert.Throws<Exception>(() => AVR.WriteStream(new object[] { "not streamable" }, stream));
+        }
+    
+        static DateTime FrameDate(int k) { return new DateTime(2024, 3, 1, 10, k, 0); }
+
+        //A date frame: anchor 0xFF, six date bytes, then data
+        static byte[] DateFrame(int k)
+        {
+            var d = FrameDate(k);
+            return new byte[] { 0xFF, (byte)(d.Year - 2000), (byte)d.Month, (byte)d.Day, (byte)d.Hour, (byte)d.Minute, (byte)d.Second }
+                .Concat(Enumerable.Range(0, 13).Select(j => (byte)(k * 7 + j))).ToArray();
+        }
+
+        [Fact]
+        public void FindDateInStorage()
+        {
+            var driver = Connect();
+            const uint max = 10000;
+            var reader = new WraparoundReader { readLinear = driver.sd.Read, wraparoundMax = max };
+            foreach (var start in new uint[] { 1000, 9790 }) //the second storage wraps past wraparoundMax
+            {
+                for (var k = 0; k < 30; k++)
+                {
+                    var address = Wraparound.Add(start, (uint)(20 * k), max);
+                    var frame = DateFrame(k);
+                    var first = (int)Math.Min(frame.Length, max - address);
+                    driver.sd.Write(address, frame.Take(first).ToArray());
+                    if (first < frame.Length) driver.sd.Write(0, frame.Skip(first).ToArray());
+                }
+                var search = new DateSearch { start = start, end = Wraparound.Add(start, 600, max), read = reader.Read, wraparoundMax = max };
+                foreach (var k in new[] { 3, 10, 17, 29 })
+                {
+                    var cursor = search.FindDate(FrameDate(k));
+                    Assert.Equal(Wraparound.Add(start, (uint)(20 * k), max), cursor);
+                    Assert.Equal(FrameDate(k), search.Date(cursor));
+                }
+            }
+            driver.Close();
+        }
+
+        [Fact]
+        public void LogReadBack()
+        {
+            var driver = Connect();
+            //frames FF FE FD FC + date + data holding 0xFC, spread over three 50000-byte portions, two across their borders
+            var addresses = new uint[] { 1000, 15000, 20090, 40000, 70098, 90000, 120000 };
+            for (var k = 0; k < addresses.Length; k++)
+            {
+                var d = FrameDate(k);
+                driver.sd.Write(addresses[k], new byte[] { 0xFF, 0xFE, 0xFD, 0xFC, (byte)(d.Year - 2000), (byte)d.Month, (byte)d.Day, (byte)d.Hour, (byte)d.Minute, (byte)d.Second,
+                    0xFC, (byte)k, 0xFC, 0xFC, 0xFE, 0xFC, 0x10, 0xFC, 0x20, 0xFC });
+            }
+            driver.SetCursors(120100, 100);
+            driver.GetCursors(out var wcur, out var rcur);
+            Func<byte[], object[]> stringizer = data => new object[] { "frame " + data[7], new DateTime(data[0] + 2000, data[1], data[2], data[3], data[4], data[5]) };
+
+            var all = driver.ReadUntil(rcur, wcur, DateTime.MinValue, 16, stringizer);
+            Assert.Equal(Enumerable.Range(0, 7).Select(k => "frame " + k), string.Concat(all).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+
+            var recent = driver.ReadUntil(rcur, wcur, FrameDate(4), 16, stringizer); //frame 3 is older: its portion is the last read
+            Assert.Equal(Enumerable.Range(3, 4).Select(k => "frame " + k), string.Concat(recent).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+            driver.Close();
         }
     }
 }

@@ -44,8 +44,9 @@ namespace ModbusDriver2
             {
                 uint prevA=a, prevB=b; //if these variables don't change, the date doesn't exist
                 // The midpoint is measured along the wrapped distance from a to b, so the search
-                // still works when b sits numerically below a.
-                uint i = Wraparound.Add(a, Wraparound.Diff(b,a,wraparoundMax)/2, wraparoundMax);
+                // still works when b sits numerically below a. Anchor moves to the header before
+                // its cursor, so it starts one byte past the midpoint to find a header lying on it.
+                uint i = Wraparound.Add(a, Wraparound.Diff(b,a,wraparoundMax)/2 + 1, wraparoundMax);
                 Anchor(ref i); //assert: i is an index of a dataframe
 
                 if (Date(i)==date) return TrimCursor(i, date, wantSooner);
@@ -92,14 +93,17 @@ namespace ModbusDriver2
             {
                 var date = Date(cursor);
                 Console.WriteLine("date= " + date);
-                // The loop walks back while frames are at or after the date and stops at start. It
-                // can end one frame before the first match.
+                // The loop walks back while frames are at or after the date and stops at start. When
+                // it walks past the first match, the last frame holding the date is taken back.
+                var match = cursor;
                 while (cursor > start && date >= searchDate)
                 {
+                    match = cursor;
                     cursor--;
                     Anchor(ref cursor);                    
                     date = Date(cursor);
                 }
+                if (date < searchDate) cursor = match;
             }            
             return cursor;
         }
@@ -120,14 +124,14 @@ namespace ModbusDriver2
         {
             for (; ; ) //until we find what we need
             {
-                // WraparoundGoBack always returns 0 and leaves the cursor unchanged, so only the n
-                // == 0 branch can run.
+                // The cursor steps back by up to 50 bytes; the segment between it and the old
+                // cursor is searched from its end for the previous header.
                 var n = WraparoundGoBack(ref cursor, 50, start); //!!!50 may not fit well into an AVR address space...
 
                 if (n == 0) //First byte is anchor
                 {
-                    // The cursor must already be on the anchor byte; otherwise an exception is
-                    // thrown.
+                    // At the limit the cursor must already be on the anchor byte; otherwise an
+                    // exception is thrown.
                     if (read(cursor, 1)[0] == anchorSeq[0]) return; //otherwise throw error
                     else throw new Exception("Anchor not found");
                 }
@@ -152,11 +156,13 @@ namespace ModbusDriver2
             return Enumerable.Range(0, length).All(i => array1[index1 + i] == array2[index2 + i]);
         }
 
-        //Stepping back in wraparound memory is disabled:
-        //the cursor is left unchanged and 0 is returned.
+        //Step the cursor back by up to length bytes, but not past limit, wrapping at wraparoundMax.
+        //Returns how many bytes it stepped (0 when the cursor is at the limit).
         public int WraparoundGoBack(ref uint cursor, int length, uint limit)
         {
-            return 0;
+            var n = (int)Math.Min((uint)length, Wraparound.Diff(cursor, limit, wraparoundMax));
+            cursor = Wraparound.Sub(cursor, (uint)n, wraparoundMax);
+            return n;
         }
 
     }

@@ -236,6 +236,7 @@ namespace ModbusDriver2
                     }
                     else if (state == 3)
                     {
+                        state = 0;
                         if (chunk[i] == 0xFC)
                         {
                             //A complete FRAME_HEADER was detected. check if we have enough room to finish this thing

@@ -97,7 +97,10 @@ namespace ModbusDriver2
 
             var reply = TransferRaw(slaveAddr, commandFrame.ToArray(), (byte)commandFrame.Count, baudrate, timeoutMs, parity, stopbits, 0xff);
 
-            return reply != null && reply.SequenceEqual(commandFrame);
+            // The slave answers with slave, function, start address and count plus CRC.
+            var expected = commandFrame.Take(6).ToList();
+            AppendCRC(expected);
+            return reply != null && reply.SequenceEqual(expected);
         }
 
         private void AppendCRC(List<byte> msg)
