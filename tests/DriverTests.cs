@@ -177,7 +177,7 @@ namespace ModbusTests
         }
 
         //A Modbus RTU frame with its CRC, low byte first
-        static byte[] Rtu(params byte[] frame)
+        internal static byte[] Rtu(params byte[] frame)
         {
             var crc = ModbusCRC.crc(frame);
             return frame.Concat(new[] { (byte)crc, (byte)(crc >> 8) }).ToArray();

@@ -24,8 +24,16 @@ namespace ModbusApp2
             }
         }
 
+        /// <summary>
+        /// One line per byte: its position and the byte it takes.
+        /// </summary>
         private void AddRow(int i, int order)
         {
+            stackPanel.Children.Add(new TextBlock
+            {
+                Text = string.Format(Settings.language == ModbusApp2.Language.En ? "Position {0}: byte {1}" : "Pozice {0}: byte {1}", i, order),
+                Margin = new Thickness(5, 2, 5, 2)
+            });
         }
     }
 }
