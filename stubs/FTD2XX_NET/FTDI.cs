@@ -183,10 +183,16 @@ namespace FTD2XX_NET
                     case "2R": return cmd.Concat(Enumerable.Range(0, p[2]).Select(i => I2CRead())).ToArray();
                     case "MR": case "MI":
                         if (p[2] != 1) return cmd;
-                        return cmd.Concat(Enumerable.Range((int)UInt(p, 3), p[7]).SelectMany(r => new[] { (byte)(registers[r & 0xFFFF] >> 8), (byte)registers[r & 0xFFFF] })).ToArray();
+                        return cmd.Concat(RegisterBytes((int)UInt(p, 3), p[7])).ToArray();
                     case "MX": return Rtu(p.Skip(15).Take(p[13]).ToArray());
                 }
                 return cmd;
+            }
+
+            //count registers from first, each high byte first
+            IEnumerable<byte> RegisterBytes(int first, int count)
+            {
+                return Enumerable.Range(first, count).SelectMany(r => new[] { (byte)(registers[r & 0xFFFF] >> 8), (byte)registers[r & 0xFFFF] });
             }
 
             bool IsRtc { get { return (i2cDevice & 0xFE) == 0xDE; } }
@@ -225,7 +231,7 @@ namespace FTD2XX_NET
                         break;
                     case 3: case 4:
                         reply.Add((byte)(count * 2));
-                        reply.AddRange(Enumerable.Range(first, count).SelectMany(r => new[] { (byte)(registers[r & 0xFFFF] >> 8), (byte)registers[r & 0xFFFF] }));
+                        reply.AddRange(RegisterBytes(first, count));
                         break;
                     case 5: bits[first] = count == 0xFF00; reply = request.Take(6).ToList(); break;
                     case 6: registers[first] = (ushort)count; reply = request.Take(6).ToList(); break;
