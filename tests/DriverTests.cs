@@ -292,13 +292,13 @@ namespace ModbusTests
                 for (var k = 0; k < 30; k++)
                 {
                     var address = Wraparound.Add(start, (uint)(20 * k), max);
-                    var frame = DateFrame(k);
+                    var frame = DateFrame(k == 21 ? 20 : k); //frames 20 and 21 hold the same date
                     var first = (int)Math.Min(frame.Length, max - address);
                     driver.sd.Write(address, frame.Take(first).ToArray());
                     if (first < frame.Length) driver.sd.Write(0, frame.Skip(first).ToArray());
                 }
                 var search = new DateSearch { start = start, end = Wraparound.Add(start, 600, max), read = reader.Read, wraparoundMax = max };
-                foreach (var k in new[] { 3, 10, 17, 29 })
+                foreach (var k in new[] { 3, 10, 17, 20, 29 }) //20: the first of two frames with its date
                 {
                     var cursor = search.FindDate(FrameDate(k));
                     Assert.Equal(Wraparound.Add(start, (uint)(20 * k), max), cursor);
@@ -312,23 +312,24 @@ namespace ModbusTests
         public void LogReadBack()
         {
             var driver = Connect();
-            //frames FF FE FD FC + date + data holding 0xFC, spread over three 50000-byte portions, two across their borders
-            var addresses = new uint[] { 1000, 15000, 20090, 40000, 70098, 90000, 120000 };
+            //frames FF FE FD FC + date + data holding 0xFC, spread over three 50000-byte portions, two across their borders;
+            //frame 3's data ends in 0xFF and frame 4's header follows it directly
+            var addresses = new uint[] { 1000, 15000, 20090, 40000, 40020, 70098, 90000, 120000 };
             for (var k = 0; k < addresses.Length; k++)
             {
                 var d = FrameDate(k);
                 driver.sd.Write(addresses[k], new byte[] { 0xFF, 0xFE, 0xFD, 0xFC, (byte)(d.Year - 2000), (byte)d.Month, (byte)d.Day, (byte)d.Hour, (byte)d.Minute, (byte)d.Second,
-                    0xFC, (byte)k, 0xFC, 0xFC, 0xFE, 0xFC, 0x10, 0xFC, 0x20, 0xFC });
+                    0xFC, (byte)k, 0xFC, 0xFC, 0xFE, 0xFC, 0x10, 0xFC, 0x20, (byte)(k == 3 ? 0xFF : 0xFC) });
             }
             driver.SetCursors(120100, 100);
             driver.GetCursors(out var wcur, out var rcur);
             Func<byte[], object[]> stringizer = data => new object[] { "frame " + data[7], new DateTime(data[0] + 2000, data[1], data[2], data[3], data[4], data[5]) };
 
             var all = driver.ReadUntil(rcur, wcur, DateTime.MinValue, 16, stringizer);
-            Assert.Equal(Enumerable.Range(0, 7).Select(k => "frame " + k), string.Concat(all).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal(Enumerable.Range(0, 8).Select(k => "frame " + k), string.Concat(all).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
 
             var recent = driver.ReadUntil(rcur, wcur, FrameDate(4), 16, stringizer); //frame 3 is older: its portion is the last read
-            Assert.Equal(Enumerable.Range(3, 4).Select(k => "frame " + k), string.Concat(recent).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal(Enumerable.Range(3, 5).Select(k => "frame " + k), string.Concat(recent).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
             driver.Close();
         }
     }

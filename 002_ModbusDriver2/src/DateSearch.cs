@@ -93,13 +93,14 @@ namespace ModbusDriver2
             {
                 var date = Date(cursor);
                 Console.WriteLine("date= " + date);
-                // The loop walks back while frames are at or after the date and stops at start. When
-                // it walks past the first match, the last frame holding the date is taken back.
+                // The loop walks back on the wrapped circle while frames are at or after the date and
+                // stops at start. When it walks past the first match, the last frame holding the date
+                // is taken back.
                 var match = cursor;
-                while (cursor > start && date >= searchDate)
+                while (cursor != start && date >= searchDate)
                 {
                     match = cursor;
-                    cursor--;
+                    cursor = Wraparound.Sub(cursor, 1, wraparoundMax);
                     Anchor(ref cursor);                    
                     date = Date(cursor);
                 }

@@ -213,8 +213,8 @@ namespace ModbusDriver2
 
                 var sb = new StringBuilder(); //builds the current output string  
                 var i = 0; //ranges over all bytes in the dump, from start until there's no room for this frame  
-                // The frame header here is the byte run FF FE FD FC, matched in order; any
-                // mismatch resets to state 0.
+                // The frame header here is the byte run FF FE FD FC, matched in order; a
+                // mismatch resets to state 0, or to state 1 when the byte is 0xFF.
                 var state = 0; //this counts which FRAME_HEADER byte (255,254,253,252) we're aiming for 
 
                 var leftOverIndex = -1;
@@ -228,15 +228,15 @@ namespace ModbusDriver2
                     }
                     else if (state == 1)
                     {
-                        if (chunk[i] == 0xFE) state = 2; else state = 0;
+                        if (chunk[i] == 0xFE) state = 2; else state = chunk[i] == 0xFF ? 1 : 0;
                     }
                     else if (state == 2)
                     {
-                        if (chunk[i] == 0xFD) state = 3; else state = 0;
+                        if (chunk[i] == 0xFD) state = 3; else state = chunk[i] == 0xFF ? 1 : 0;
                     }
                     else if (state == 3)
                     {
-                        state = 0;
+                        state = chunk[i] == 0xFF ? 1 : 0;
                         if (chunk[i] == 0xFC)
                         {
                             //A complete FRAME_HEADER was detected. check if we have enough room to finish this thing
