@@ -214,6 +214,23 @@ namespace ModbusApp2
             }
         }
 
+        private void Button_Click_9(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // The data box holds bytes as Read fills it; each two bytes, high byte first, make
+                // one register. An odd byte count throws and shows "Error".
+                var data = txtModbusData.Text.Split(' ').Select(x => byte.Parse(x)).ToArray();
+                var regs = Enumerable.Range(0, (data.Length + 1) / 2).Select(i => (uint)(data[2 * i] << 8 | data[2 * i + 1])).ToArray();
+                if (!Driver.modbus.WriteRegMultiple(byte.Parse(txtModbusSlave.Text), byte.Parse(txtModbusAddr.Text), regs, int.Parse(txtModbusBaud.Text), 1000))
+                    MessageBox.Show("Error");
+            }
+            catch
+            {
+                MessageBox.Show("Error");
+            }
+        }
+
         private void txtPassword_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Return)

@@ -243,9 +243,9 @@ namespace ModbusApp2
         private void btnPlot_Click(object sender, RoutedEventArgs e)
         {
             if (!LoadBusSettings()) return;
-            var plot = new Plot { GetName = i => config.Values[i].Name };
-            plot.Show();
+            var plot = new Plot { GetName = i => config.Values[i].Name, Owner = this };
             new Thread(() => FeedPlot(plot)) { IsBackground = true }.Start();
+            plot.ShowDialog();
         }
 
         /// <summary>

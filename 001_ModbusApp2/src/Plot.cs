@@ -85,8 +85,8 @@ namespace ModbusApp2
         private void C_Checked(object sender, RoutedEventArgs e)
         {
             // The legend is found two Parents up from the checkbox, so this relies on the
-            // CurveLegend layout of CheckBox inside Grid.
-            int index = (int)(((sender as CheckBox).Parent as Grid).Parent as CurveLegend).Tag;
+            // CurveLegend layout of CheckBox inside StackPanel.
+            int index = (int)(((sender as CheckBox).Parent as StackPanel).Parent as CurveLegend).Tag;
             curveEnabled[index] = (sender as CheckBox).IsChecked == true;
 
             if (!curveEnabled[index])

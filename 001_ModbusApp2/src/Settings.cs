@@ -154,7 +154,7 @@ namespace ModbusApp2
             map["You were redirected to section General, because Manual interface cannot be used when logging is started"] = "Byli jste přesměrováni na záložku Obecné, protože Manuální rozhraní nemůže být používáno když je logování zapnuté";
 
             // MainWindow_UcLog
-            map["Hodnota bitu: "] = "Bit value: ";
+            map["Bit value: "] = "Hodnota bitu: ";
             map["Received bytes: "] = "Přijaté byty: ";
 
             // MainWindow_Variables

@@ -360,12 +360,13 @@ namespace ModbusApp2 {
                     measureRecord.AppendLine(String.Join(" ", recBytes.Select(x => "0x" + x.ToString("X2")) ));
                     txbReadoutRaw.Text = measureRecord.ToString();
 
-                    int offset = int.Parse(txtOffset.Text);
+                    // The bit's address is absolute; the bytes read start at the block's first address.
+                    int offset = int.Parse(txtOffset.Text) - parentJob.RegisterAddress;
                     // Bits are packed from the least significant bit of each byte upward. Bit
                     // index 10 is byte 1, mask 0x04. The index is parsed as decimal here, matching
                     // the decimal parse in Validate for Bit.
                     bool state = (recBytes[offset / 8] & (1 << (offset % 8) )) != 0;
-                    txbReadoutOrdered.Text = Settings.Translate("Hodnota bitu: ") + (state ? "1" : "0") + " (" + (state ? txtTrue.Text : txtFalse.Text) + ")";
+                    txbReadoutOrdered.Text = Settings.Translate("Bit value: ") + (state ? "1" : "0") + " (" + (state ? txtTrue.Text : txtFalse.Text) + ")";
                 } else {
                     // Register data always has an even length, because the read branch requires
                     // two bytes per register.
