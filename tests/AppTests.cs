@@ -47,6 +47,14 @@ namespace ModbusTests
             Assert.Equal(ModbusFrameError.CRC, ModbusFrame.Parse(badCrc, config, null).Error);
             Assert.Equal(ModbusFrameError.FrameLength, ModbusFrame.Parse(new byte[] { 1, 3 }, config, null).Error);
             Assert.Equal(ModbusFrameError.UnknownFunction, ModbusFrame.Parse(DriverTests.Rtu(1, 0x41), config, null).Error);
+
+            //a two-register value at the last register of a read reply or a write request falls back to the raw register
+            config.Values.Add(new DeviceConfig_Value_v2 { JobIndex = 0, Offset = 0x10, Name = "Výkon", Expression = "" });
+            var oneReg = ModbusFrame.Parse(DriverTests.Rtu(1, 3, 0, 0x10, 0, 1), config, null);
+            var lastReg = ModbusFrame.Parse(DriverTests.Rtu(1, 3, 2, 0x3F, 0xC0), config, oneReg);
+            var write = ModbusFrame.Parse(DriverTests.Rtu(1, 0x10, 0, 0x10, 0, 1, 2, 0x3F, 0xC0), config, null);
+            foreach (var frame in new[] { lastReg, write })
+                Assert.Equal(new[] { "Reg 16 -> 16320", "Reg 16 -> 16320" }, frame.InterpretedPayload.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
         }
 
         [Fact]
@@ -59,9 +67,12 @@ namespace ModbusTests
             parser.PauseReceived += pauses.Add;
             parser.PushRawData(new byte[] { 1, 3, 0xFE, 1, 0xFE, 2, 0xFF, 1, 0x10, 0x27 });
             parser.PushRawData(new byte[] { 0, 0, 5, 6 }); //the pause's parameter goes on in the next chunk
+            //an invalid escape drops the bytes up to the next 0xFF, which ends the frame; an unknown function is dropped the same way
+            parser.PushRawData(new byte[] { 7, 0xFE, 9, 8, 0xFF, 2, 4, 4, 0xFF, 1, 0x10, 0x27, 0, 0 });
+            Assert.True(System.Threading.Tasks.Task.Run(() => parser.PushRawData(new byte[] { 3, 4, 0xFE, 7 })).Wait(5000)); //no 0xFF after the invalid escape
             parser.Finish();
-            Assert.Equal(new[] { new byte[] { 1, 3, 0xFF, 0xFE }, new byte[] { 5, 6 } }, frames);
-            Assert.Equal(new[] { 10000u }, pauses);
+            Assert.Equal(new[] { new byte[] { 1, 3, 0xFF, 0xFE }, new byte[] { 5, 6, 7 }, new byte[] { 3, 4 } }, frames);
+            Assert.Equal(new[] { 10000u, 10000u }, pauses);
         }
 
         [Fact]

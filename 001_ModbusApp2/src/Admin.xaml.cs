@@ -242,40 +242,46 @@ namespace ModbusApp2
         byte spinelSig = 0;
         private void Button_Click_8(object sender, RoutedEventArgs e)
         {
-            var adr = byte.Parse(txtSpinelAdr.Text);
-            // RemoveEmptyEntries makes repeated spaces harmless here, unlike the SD and FeRAM
-            // fields.
-            var payload = txtSpinelPayload.Text.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries).Select(x => byte.Parse(x)).ToArray();
-
-            List<byte> data = new List<byte>();
-            data.Add(0x2A);
-            data.Add(0x61);
-            // The length counts the address, signature, checksum and terminator after the length
-            // field: 4 + payload. Example: 3 payload bytes give 7, sent as 0x00 0x07.
-            var msgLen = 4 + payload.Length;
-            data.Add((byte)((msgLen >> 8) & 0xFF));
-            data.Add((byte)(msgLen & 0xFF));
-            data.Add(adr);
-            // The signature increments on each send and wraps from 255 to 0, so successive frames
-            // can be told apart.
-            data.Add(spinelSig++);
-            data.AddRange(payload);
-            int checksum = 0;
-            for(int i=0;i<data.Count;i++)
+            try
             {
-                checksum += data[i];
-            }
-            // Checksum = 255 minus the low byte of the sum of every preceding byte, including the
-            // header. Example: a sum of 0x1234 gives 0xFF - 0x34 = 0xCB.
-            checksum = 0xFF - (checksum % 256);
-            data.Add((byte)checksum);
-            data.Add(0x0D);   
+                var adr = byte.Parse(txtSpinelAdr.Text);
+                // RemoveEmptyEntries makes repeated spaces harmless here, unlike the SD and FeRAM
+                // fields.
+                var payload = txtSpinelPayload.Text.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries).Select(x => byte.Parse(x)).ToArray();
 
-            // The frame length is cast to byte, so a frame longer than 255 bytes would pass a
-            // truncated count. This handler has no try/catch, so bad input throws out of the
-            // click.
-            var res = Driver.modbus.TransferRaw(0x00, data.ToArray(), (byte)data.Count, int.Parse(txtSpinelBaud.Text),1500);
-            txtSpinelResponse.Text =string.Join(" ", res.Select(x => x.ToString()));
+                List<byte> data = new List<byte>();
+                data.Add(0x2A);
+                data.Add(0x61);
+                // The length counts the address, signature, checksum and terminator after the length
+                // field: 4 + payload. Example: 3 payload bytes give 7, sent as 0x00 0x07.
+                var msgLen = 4 + payload.Length;
+                data.Add((byte)((msgLen >> 8) & 0xFF));
+                data.Add((byte)(msgLen & 0xFF));
+                data.Add(adr);
+                // The signature increments on each send and wraps from 255 to 0, so successive frames
+                // can be told apart.
+                data.Add(spinelSig++);
+                data.AddRange(payload);
+                int checksum = 0;
+                for(int i=0;i<data.Count;i++)
+                {
+                    checksum += data[i];
+                }
+                // Checksum = 255 minus the low byte of the sum of every preceding byte, including the
+                // header. Example: a sum of 0x1234 gives 0xFF - 0x34 = 0xCB.
+                checksum = 0xFF - (checksum % 256);
+                data.Add((byte)checksum);
+                data.Add(0x0D);   
+
+                // The frame length is cast to byte, so a frame longer than 255 bytes would pass a
+                // truncated count. Bad input or a driver failure shows "Error".
+                var res = Driver.modbus.TransferRaw(0x00, data.ToArray(), (byte)data.Count, int.Parse(txtSpinelBaud.Text),1500);
+                txtSpinelResponse.Text =string.Join(" ", res.Select(x => x.ToString()));
+            }
+            catch
+            {
+                MessageBox.Show("Error");
+            }
         }
 
     }

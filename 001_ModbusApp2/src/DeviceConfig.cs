@@ -142,10 +142,11 @@ namespace ModbusApp2
             }
             catch (Exception ex)
             {
-                // All other failures are swallowed, so fields loaded before the failure keep their
-                // new values and the rest keep their old ones.
+                // On any other failure, fields loaded before it keep their new values and the rest
+                // keep their old ones, and the user is told that the configuration is incomplete.
                 if (ex.Message == "Configuration reset")
                     throw;
+                MessageBox.Show(Settings.Translate("The configuration could not be read completely."), "", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
     }
@@ -292,7 +293,7 @@ namespace ModbusApp2
             if (Type == JobType.Coil || Type == JobType.Input)
             {
                 win.txtFrom.Text = RegisterAddress.ToString();
-                win.lblHexPrefix.Visibility = Visibility.Visible;
+                win.lblHexPrefix.Visibility = Visibility.Collapsed;
             }
             else
             {
@@ -627,12 +628,11 @@ namespace ModbusApp2
                 }
                 catch
                 {
-                    // On any malformed input, the rest of the chunk up to the next 0xFF is
-                    // dropped.
-                    while (i < data.Length && data[i] != 0xFF)
+                    // On any malformed input, the escape and function state is reset and the rest
+                    // of the chunk up to the next 0xFF is dropped; that 0xFF is then read as usual.
+                    Reset();
+                    while (i + 1 < data.Length && data[i + 1] != 0xFF)
                         i++; // ignore rest of frame and resync
-                    if (i < data.Length - 1)
-                        i++;
                 }
             }
         }
@@ -781,9 +781,10 @@ namespace ModbusApp2
                 if (String.IsNullOrEmpty(Expression)) return val;
                 try
                 {
-                    // Every character 'x' is replaced by the number in invariant culture. For
-                    // example, "x*0.1" with 123 evaluates "123*0.1".
-                    return new NCalc.Expression(Expression.Replace("x", Convert.ToSingle(val).ToString(CultureInfo.InvariantCulture))).Evaluate();
+                    // Every variable x, not an x inside a function name such as Max, is replaced by
+                    // the number in invariant culture. For example, "x*0.1" with 123 evaluates
+                    // "123*0.1".
+                    return new NCalc.Expression(System.Text.RegularExpressions.Regex.Replace(Expression, @"\bx\b", Convert.ToSingle(val).ToString(CultureInfo.InvariantCulture))).Evaluate();
                 }
                 catch
                 {
@@ -818,7 +819,7 @@ namespace ModbusApp2
                 if (String.IsNullOrEmpty(Expression)) return val;
                 try
                 {
-                    return new NCalc.Expression(Expression.Replace("x", Convert.ToSingle(val).ToString(CultureInfo.InvariantCulture))).Evaluate();
+                    return new NCalc.Expression(System.Text.RegularExpressions.Regex.Replace(Expression, @"\bx\b", Convert.ToSingle(val).ToString(CultureInfo.InvariantCulture))).Evaluate();
                 }
                 catch
                 {

@@ -123,16 +123,21 @@ namespace ModbusApp2
 
         private void Win_ClearScreenRequested()
         {
-            lock (emitLock)
+            // The receive thread dispatches to the UI thread while it holds emitLock, so the UI
+            // thread must not wait for the lock: a worker takes it and dispatches the clear.
+            System.Threading.Tasks.Task.Run(() =>
             {
-                win.Dispatcher.Invoke(new Action(() =>
+                lock (emitLock)
                 {
-                    win.stack.Children.Clear();
-                    // Resetting the counter here makes the next frame number 1 again.
-                    frameId = 0;
-                    RefreshWinStats();
-                }));
-            }
+                    win.Dispatcher.Invoke(new Action(() =>
+                    {
+                        win.stack.Children.Clear();
+                        // Resetting the counter here makes the next frame number 1 again.
+                        frameId = 0;
+                        RefreshWinStats();
+                    }));
+                }
+            });
         }
 
         private void LiveEaves_DataReceived(byte[] data)
@@ -151,7 +156,10 @@ namespace ModbusApp2
                 // beginning a group.
                 if (charBuffer.Count == 0 && data[i] == 0xFF)
                 {
-                    EmitFrame();
+                    lock (emitLock)
+                    {
+                        EmitFrame();
+                    }
                 }
                 else
                 {

@@ -38,7 +38,7 @@ namespace ModbusApp2
                     }
                     else if (x.IsRequest == false)
                     {
-                        title.Text = $"#{x.Id} {Settings.Translate("Frame")}: Slave ➔ Master";
+                        title.Text = $"#{x.Id} {Settings.Translate("Frame")}: {Settings.Translate("Slave")} ➔ {Settings.Translate("Master")}";
                         titleBackground.Background = Brushes.LightBlue;
                     }
                     else

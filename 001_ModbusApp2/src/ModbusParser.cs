@@ -245,7 +245,7 @@ namespace ModbusApp2
 									if (defInfo != null)
 									{
 										var dataType = defInfo.DataType;
-										if (data.Length >= 7 + (offset * 2) + DataTypes.GetByteCount(dataType))
+										if (data.Length - 2 >= 7 + (offset * 2) + DataTypes.GetByteCount(dataType))
 										{
 											var v = defInfo.FromBytes(data.Skip(7 + (offset * 2)).Take(DataTypes.GetByteCount(dataType)).ToArray());
 											sb.AppendLine(defInfo.Name + " -> " + v);
@@ -326,7 +326,8 @@ namespace ModbusApp2
 										// adds a named line only for addresses the configuration
 										// defines. A value wider than one register reads the
 										// following registers too, and falls back to the raw
-										// register when the frame is too short for it.
+										// register when the data before the checksum is too short
+										// for it.
 										for (int offset = 0; offset < countOrBytes / 2; offset++)
 										{
 											int absRegOffset = prev_ModbusReadRequest.First.Value + offset;
@@ -337,7 +338,7 @@ namespace ModbusApp2
 											if (defInfo != null)
 											{
 												var dataType = defInfo.DataType;
-												if (data.Length >= 3 + (offset * 2) + DataTypes.GetByteCount(dataType))
+												if (data.Length - 2 >= 3 + (offset * 2) + DataTypes.GetByteCount(dataType))
 												{
 													var v = defInfo.FromBytes(data.Skip(3 + (offset * 2)).Take(DataTypes.GetByteCount(dataType)).ToArray());
 													sb.AppendLine(defInfo.Name + " -> " + v);

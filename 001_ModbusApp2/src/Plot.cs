@@ -101,8 +101,10 @@ namespace ModbusApp2
             }
 
             // Hidden series are left out of the Y range, so the axis rescales to the visible
-            // curves.
+            // curves, and the lines and labels are redrawn on that scale.
             AdaptRange();
+            AdaptToRange();
+            RefreshLimitLabels();
         }
 
         /// <summary>
@@ -136,7 +138,19 @@ namespace ModbusApp2
             // coordinates.
             if (double.IsInfinity(value) || double.IsNaN(value) || double.IsNegativeInfinity(value) || double.IsPositiveInfinity(value)) return;
 
-            if (!serieIndices.Contains(serie)) serieIndices.Add(serie);
+            // The legend's checkboxes read the series on the UI thread, so they change under the
+            // same lock. The new point is stored before the range is computed, which includes it.
+            lock (series)
+            {
+                if (!serieIndices.Contains(serie)) serieIndices.Add(serie);
+
+                if (!series.ContainsKey(serie))
+                {
+                    series[serie] = new List<DataPoint>();
+                }
+
+                series[serie].Add(new DataPoint() { Serie = serie, Assigned = true, Time = time, Value = value });
+            }
 
             // The X axis always shows the last 20 seconds before the newest sample of any series.
             xrange[0] = time.AddSeconds(-20.0);
@@ -145,13 +159,6 @@ namespace ModbusApp2
             // Range must be set before existing lines are recomputed, and both before the new line
             // is drawn, so all share one scale.
             AdaptToRange();
-
-            if (!series.ContainsKey(serie))
-            {
-                series[serie] = new List<DataPoint>();
-            }
-
-            series[serie].Add(new DataPoint() { Serie = serie, Assigned = true, Time = time, Value = value });
             
             // A line needs two points, so the first sample of a series draws nothing.
             if (series[serie].Count >= 2)
@@ -168,20 +175,23 @@ namespace ModbusApp2
         private void AdaptRange()
         {
             double min, max;
-            try
+            lock (series)
             {
-                // Min/Max throw when no enabled series exists; the catch then falls back to 0..1.
-                min = serieIndices.Where(x => curveEnabled[x]).Min(x => series[x].Min(y => y.Value));
-                max = serieIndices.Where(x => curveEnabled[x]).Max(x => series[x].Max(y => y.Value));
-                // Pads by 10% of the span but at least 0.1, e.g. 2..12 becomes 1..13, and a flat
-                // value 5 becomes 4.9..5.1.
-                yextremes[0] = yrange[0] = min - Math.Max(0.1, Math.Abs(max - min) * 0.1);
-                yextremes[1] = yrange[1] = max + Math.Max(0.1, Math.Abs(max - min) * 0.1);
-            }
-            catch
-            {
-                yextremes[0] = yrange[0] = 0.0;
-                yextremes[1] = yrange[1] = 1.0;
+                try
+                {
+                    // Min/Max throw when no enabled series exists; the catch then falls back to 0..1.
+                    min = serieIndices.Where(x => curveEnabled[x]).Min(x => series[x].Min(y => y.Value));
+                    max = serieIndices.Where(x => curveEnabled[x]).Max(x => series[x].Max(y => y.Value));
+                    // Pads by 10% of the span but at least 0.1, e.g. 2..12 becomes 1..13, and a flat
+                    // value 5 becomes 4.9..5.1.
+                    yextremes[0] = yrange[0] = min - Math.Max(0.1, Math.Abs(max - min) * 0.1);
+                    yextremes[1] = yrange[1] = max + Math.Max(0.1, Math.Abs(max - min) * 0.1);
+                }
+                catch
+                {
+                    yextremes[0] = yrange[0] = 0.0;
+                    yextremes[1] = yrange[1] = 1.0;
+                }
             }
         }
 
@@ -277,6 +287,8 @@ namespace ModbusApp2
         private void button_Click(object sender, RoutedEventArgs e)
         {
             AdaptRange();
+            AdaptToRange();
+            RefreshLimitLabels();
         }
 
         /// <summary>

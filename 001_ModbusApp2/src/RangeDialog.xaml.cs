@@ -57,8 +57,8 @@ namespace ModbusApp2
             // typing replaces it.
             FocusAndSelectAll(dlg.txtFrom);
 
-            // The loop keeps the same dialog open again after a parse error. Only two parsable
-            // fields or a cancel end it.
+            // The loop shows the dialog again, with the typed text, after a parse error. Only two
+            // parsable fields or a cancel end it.
             while (dlg.ShowDialog() == true)
             {
                 int from, to;
@@ -77,6 +77,15 @@ namespace ModbusApp2
                 {
                     MessageBox.Show("Field \"From\" cannot be converted to number");
                 }
+                // A closed window cannot be shown again, so a new one takes the prompt and the text.
+                RangeDialog retry = new RangeDialog();
+                retry.Title = title;
+                retry.gridText.Visibility = Visibility.Visible;
+                retry.lblPrompt.Text = prompt;
+                retry.txtFrom.Text = dlg.txtFrom.Text;
+                retry.txtTo.Text = dlg.txtTo.Text;
+                FocusAndSelectAll(retry.txtFrom);
+                dlg = retry;
             }
             return null;
         }

@@ -165,6 +165,7 @@ namespace ModbusApp2
 
             // MainWindow_Hardware
             map["You are running software for newer hardware. Please use the version 1."] = "Tato verze softwaru je určena pro novější hardware. Prosím, použijte verzi 1.";
+            map["The configuration could not be read completely."] = "Konfiguraci se nepodařilo načíst celou.";
 
             // MainWindow_File
             map["Logging was paused. You can start logging again manually."] = "Logování bylo pozastaveno. Můžete ho opět spustit ručně.";

@@ -22,13 +22,13 @@ namespace ModbusApp2
         }
 
         /// <summary>
-        /// byte.TryParse accepts 0 to 255 in decimal, so 255 passes even though the message says 0
-        /// to 254. The parsed value is discarded, and callers read txtAddress themselves.
+        /// byte.TryParse accepts 0 to 255 in decimal, and 255 is refused, as the message says 0 to
+        /// 254. The parsed value is discarded, and callers read txtAddress themselves.
         /// </summary>
         private void button_Click(object sender, RoutedEventArgs e)
         {
             byte num;
-            if (!byte.TryParse(this.txtAddress.Text, out num))
+            if (!byte.TryParse(this.txtAddress.Text, out num) || num == 255)
             {
                 MessageBox.Show(Settings.language == ModbusApp2.Language.En ? "Address must be a number from 0 to 254" : "Adresa musí být číslo od 0 do 254");
                 return;

@@ -402,10 +402,10 @@ namespace ModbusApp2 {
                         if (string.IsNullOrEmpty(expr))
                             expr = "x";
                         try {
-                            // Every letter x in the expression is replaced with the value text.
-                            // The invariant culture keeps the decimal point a period, which NCalc
-                            // parses.
-                            NCalc.Expression ex = new NCalc.Expression(expr.Replace(@"x", fVal.ToString(CultureInfo.InvariantCulture)));
+                            // Every variable x in the expression, not an x inside a function name,
+                            // is replaced with the value text. The invariant culture keeps the
+                            // decimal point a period, which NCalc parses.
+                            NCalc.Expression ex = new NCalc.Expression(System.Text.RegularExpressions.Regex.Replace(expr, @"\bx\b", fVal.ToString(CultureInfo.InvariantCulture)));
                             //evaluate the expression
                             txbReadoutExpression.Text = (Settings.language == ModbusApp2.Language.En ? "Expression result" : "Výsledek výpočtu") + ": " + ex.Evaluate().ToString();
                         } catch {
