@@ -239,6 +239,9 @@ namespace ModbusTests
             var expected = new byte[] { 1, 1, 1, 1, 0x41, 3, 4, 3, 5, 3, 6, 0x42, (byte)(crc >> 8), (byte)crc, 2 };
             Assert.Equal(expected, frame.Take(size)); //four headers, escaped 1, 2 and 3, CRC high byte first
             Assert.Equal(payload, FrameDecoder.Decode(frame.Take(size).ToArray(), 0));
+            var second = new byte[255];
+            FrameEncoder.Encode(second, new byte[] { 0x43, 0x44 }, out var size2);
+            Assert.Equal(new byte[] { 0x43, 0x44 }, FrameDecoder.Decode(expected.Concat(second.Take(size2)).ToArray(), expected.Length)); //the frame at the start index
 
             var results = new List<bool>();
             var decoder = new FrameDecoder { frameDetected = (valid, data) => results.Add(valid) };
@@ -257,6 +260,7 @@ namespace ModbusTests
             AVR.WriteStream(0xA1B2C3D4u, stream);
             AVR.WriteStream((ushort)0xBEEF, stream);
             AVR.WriteStream(new object[] { new AVRByte { Value = 7 }, new AVRByte { Value = 9 } }, stream);
+            AVR.WriteStream(new string('č', 100), stream); //200 bytes of UTF-8
             Assert.Equal(new byte[] { 10, 0, 0, 0, (byte)'K' }, stream.ToArray().Take(5));
 
             stream.Position = 0;
@@ -265,6 +269,7 @@ namespace ModbusTests
             Assert.Equal(0xA1B2C3D4u, AVR.LoadUInt(stream));
             Assert.Equal(0xBEEF, AVR.LoadUShort(stream));
             Assert.Equal(new byte[] { 7, 9 }, AVR.LoadArray<AVRByte>(stream, 0).Select(x => x.Value));
+            Assert.Equal(new string('č', 100), AVR.LoadString(stream));
 
             Assert.Equal("Kotel", AVR.ToString(AVR.ToBytes("Kotel")));
             Assert.Equal(0x0201u, AVR.ToUInt(new byte[] { 9, 1, 2, 0, 0 }, 1));

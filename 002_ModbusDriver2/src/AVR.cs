@@ -19,9 +19,8 @@ namespace ModbusDriver2
         //startindex determines the offset to find the first char in the first buffer unit
         public static string ToString(byte[] bytes, int startIndex = 0)
         {
-            // The length prefix is skipped, and startIndex then offsets into the text that
-            // follows.
-            return Encoding.UTF8.GetString(bytes.Skip(4).ToArray(), startIndex, (int)ToUInt(bytes));
+            // The length prefix is read at startIndex, and the text follows it.
+            return Encoding.UTF8.GetString(bytes, startIndex + 4, (int)ToUInt(bytes, startIndex));
         }
 
         /// <summary>
@@ -34,7 +33,8 @@ namespace ModbusDriver2
         {
             stream.Read(intbuf, 0, intbuf.Length);
             var len = ToUInt(intbuf);
-            // Strings longer than 128 bytes overflow buf1 and throw.
+            // buf1 grows for strings longer than it, which the writer stores as they are.
+            if (len > buf1.Length) buf1 = new byte[len];
             stream.Read(buf1, 0, (int)len);
             return Encoding.UTF8.GetString(buf1, 0, (int)len);
         }

@@ -95,8 +95,9 @@ namespace ModbusDriver2
         //This gets called by low-level byte receiving routines, when we have a fully valid framed message waiting for us.
         void FrameReceived(bool valid,List<byte> data)
         {
-            // Frames with a bad CRC are stored too, but they still release waitRxFrame just like
-            // valid ones.
+            // Frames with a bad CRC are dropped, so a pending ReadMessage goes on waiting for a
+            // good one.
+            if (!valid) return;
             rxFrame = data.ToArray(); //save for usage
             var message = Encoding.ASCII.GetString(rxFrame);
             // Frames starting with "INFO:" are printed and never complete a pending ReadMessage.

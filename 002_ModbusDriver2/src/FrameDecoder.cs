@@ -112,7 +112,7 @@ namespace ModbusDriver2
             {
                 result=input.ToArray();
             };
-            for (var i = 0; i < data.Length; i++)
+            for (var i = startIndex; i < data.Length; i++)
             {
                 decoder.PushByte(data[i]);
                 if (result!=null) break;

@@ -124,8 +124,10 @@ namespace ModbusDriver2
             Bus.Write((byte)((Address+1) + (address / 256 << 1))); //continue reading (read mode)
             // All bytes except the last are read with ack and the final byte without one, so len
             // must be at least 1.
+            // A part that fails makes the whole read return null, as Bus.Read reports a failure.
             var result=Bus.Read(len-1,true);
-            result = result.Concat(Bus.Read(1)).ToArray(); //this device gets garbage when the 'withAck' bit is set
+            var last = result == null ? null : Bus.Read(1); //this device gets garbage when the 'withAck' bit is set
+            result = last == null ? null : result.Concat(last).ToArray();
             Bus.Stop(); //STOOP
             return result;
         }

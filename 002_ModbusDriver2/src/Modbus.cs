@@ -37,7 +37,8 @@ namespace ModbusDriver2
             string cmd = isHoldingReg ? "MR" : "MI";
 
             // Request layout: command, slave address, register address, count as one byte, baud
-            // rate, timeout, parity, stop bits.
+            // rate, timeout, parity, stop bits. The host waits at least 200 ms longer than the
+            // device-side timeout, so the board has time to report back.
             var reply = comlink.SendMessage(
                 Encoding.ASCII.GetBytes(cmd)
                     .Concat(new byte[] { slaveAddr })
@@ -48,7 +49,7 @@ namespace ModbusDriver2
                     .Concat(new byte[] { parity })
                     .Concat(new byte[] { stopbits })
                     .ToArray(), 
-                    true, 2000);
+                    true, Math.Max(2000, timeoutMs + 200));
 
             if (reply != null && reply.Length >= 2 && Encoding.ASCII.GetString(reply.Take(2).ToArray()) == cmd)
             {
