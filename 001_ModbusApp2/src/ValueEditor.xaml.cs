@@ -232,8 +232,10 @@ namespace ModbusApp2 {
             int blockindex = 0;
 
             int totalRegCnt;
-            // This parse follows Validate, which has already accepted the hex address.
-            int offset = ushort.Parse(txtOffset.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            // This parse follows Validate, which has already accepted the hex address. A Bit's
+            // decimal index, read here as hex, can pass 0xFFFF, so it is parsed as an int; the coil
+            // and input branch does not use it.
+            int offset = int.Parse(txtOffset.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
             if (!GetJobParams(blockindex, out this.Slave, out this.RegStart, out totalRegCnt, out this.Baudrate, out this.HoldingReg)){
                 MessageBox.Show(Settings.language == ModbusApp2.Language.En ? "Block cannot be read. Check the block's parameters and bus parameters" : "Nelze vyčíst blok. Zkontrolujte nastavení");
                 return;
