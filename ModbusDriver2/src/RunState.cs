@@ -1,7 +1,7 @@
 namespace ModbusDriver2
 {
     /// <summary>
-    /// Run mode shared by the streamable types.
+    /// Run mode of the logger, as GetRunState reads it and SetRunState sends it.
     /// </summary>
     public enum RunState { Stopped, Started, Auto };
 }
