@@ -198,17 +198,17 @@ namespace ModbusDriver2
             for (;;)
             {                
                 // Reading runs backwards in 50000-byte portions ending at wcur, with addresses
-                // wrapping at 4000000000.
-                var start = Wraparound.Sub(wcur, portionSize, 4000000000);
+                // wrapping at SD.SDSize.
+                var start = Wraparound.Sub(wcur, portionSize, SD.SDSize);
                 // Header bytes left over from the previous, later portion are appended, so a frame
                 // that straddles two portions can still be parsed.
                 var chunk = sd.Read(start, (int)portionSize).Concat(leftOverBytes).ToArray();
 
-                if (Wraparound.Greater(rcur,start,4000000000))
+                if (Wraparound.Greater(rcur,start,SD.SDSize))
                 {
                     // The portion that reaches back past rcur is trimmed so only bytes after rcur
                     // are kept.
-                    chunk = chunk.Skip((int)Wraparound.Diff(rcur, start,4000000000)).ToArray(); //skip the bytes at the beginning            
+                    chunk = chunk.Skip((int)Wraparound.Diff(rcur, start,SD.SDSize)).ToArray(); //skip the bytes at the beginning            
                 }
 
                 var sb = new StringBuilder(); //builds the current output string  
@@ -269,7 +269,7 @@ namespace ModbusDriver2
                 leftOverBytes = chunk.Take(leftOverIndex).ToArray(); //these could be saved from overwriting accidentally - higher prio
                 result.Add(sb.ToString()); //enough for low-resolution
                 if (stopreading) break;
-                if (Wraparound.Greater(rcur,start,4000000000)) break;
+                if (Wraparound.Greater(rcur,start,SD.SDSize)) break;
 
                 wcur= start;
 
