@@ -67,9 +67,8 @@ namespace ModbusDriver2
         //Sequnce of bytes in little-endian order, indicating some piece of data
         public static byte[] ToBytes(this uint x)
         {
-            var bytes = BitConverter.GetBytes((UInt32)x);
-            var LEbytes = (!BitConverter.IsLittleEndian) ? bytes.Reverse().ToArray() : bytes;
-            return LEbytes;
+            var bytes = BitConverter.GetBytes(x);
+            return (!BitConverter.IsLittleEndian) ? bytes.Reverse().ToArray() : bytes;
         }
         public static byte[] ToBytes(this byte x)
         {
@@ -97,8 +96,7 @@ namespace ModbusDriver2
         public static byte[] ToBytes(UInt16 x)
         {
             var bytes = BitConverter.GetBytes(x);
-            var LEbytes = (!BitConverter.IsLittleEndian) ? bytes.Reverse().ToArray() : bytes;
-            return LEbytes;
+            return (!BitConverter.IsLittleEndian) ? bytes.Reverse().ToArray() : bytes;
         }
         public static void WriteStream(UInt16 num, Stream stream)
         {

@@ -53,7 +53,7 @@ namespace ModbusDriver2
             UInt16 crc = 0xFFFF;
             for (int pos = 0; pos < buf.Length; pos++)
             {
-                crc ^= (byte)buf[pos];
+                crc ^= buf[pos];
 
                 for (int i = 8; i != 0; i--)
                 {
@@ -65,7 +65,7 @@ namespace ModbusDriver2
                     else crc >>= 1;
                 }
             }
-            return (UInt16)crc;
+            return crc;
         }
     }
 }

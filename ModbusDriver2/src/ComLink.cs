@@ -89,7 +89,7 @@ namespace ModbusDriver2
         //For debugging purposes
         string FormatBytes(IEnumerable<byte> response)
         {
-            return String.Join("-",response.Select(x => { int y = x; return y.ToString();}).ToArray());
+            return String.Join("-",response.Select(x => x.ToString()).ToArray());
         }
 
         //This gets called by low-level byte receiving routines, when we have a fully valid framed message waiting for us.
@@ -183,14 +183,14 @@ namespace ModbusDriver2
         {
             // The device is told to switch before the local mode changes, so the ack is still
             // decoded as a frame.
-            var result = this.SendMessage(new byte[] { (byte)'A', (byte)'G' }, true, 2000);
+            this.SendMessage(new byte[] { (byte)'A', (byte)'G' }, true, 2000);
             relayReceiveCallback = receiveCallback;
             relayMode = true;
         }
 
         public void ExitRelayMode()
         {
-            var result = this.SendMessage(new byte[] { (byte)'A', (byte)'L' }); //switches it to online (but closed) state
+            this.SendMessage(new byte[] { (byte)'A', (byte)'L' }); //switches it to online (but closed) state
 
             relayReceiveCallback = null;
             relayMode = false;

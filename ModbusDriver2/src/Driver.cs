@@ -95,7 +95,7 @@ namespace ModbusDriver2
         //wcur=write cursor and rcur=read cursor
         public bool GetCursors(out uint wcur, out uint rcur)
         {
-            var data = (comlink.SendMessage(new byte[] { (byte)'G', (byte)'C' },true, 2000));
+            var data = comlink.SendMessage(new byte[] { (byte)'G', (byte)'C' },true, 2000);
             // The reply needs 2 echo bytes plus two 4-byte little-endian cursors, at offsets 2 and
             // 6.
             if (data.Length>=10)

@@ -65,7 +65,7 @@ namespace ModbusDriver2
                 encoder.PushByte(data[i]);
             }
             var result = encoder.Finish().ToArray();
-            System.Array.Copy(result, frame, result.Length);
+            Array.Copy(result, frame, result.Length);
             framesize = result.Length;
 
         }

@@ -121,9 +121,7 @@ namespace ModbusDriver2
 
         public byte[] TransferRaw(byte slaveAddr, byte[] data, byte dataSize, int baudrate, int timeoutMs, byte parity = 0, byte stopbits = 1, byte expectedResponseBytes = 0xff)
         {
-            string cmd = "MX";
-
-            var bytes = Encoding.ASCII.GetBytes(cmd)
+            var bytes = Encoding.ASCII.GetBytes("MX")
                 .Concat(new byte[] { slaveAddr })
                 .Concat(((uint)baudrate).ToBytes())
                 .Concat(((uint)timeoutMs).ToBytes())
@@ -136,8 +134,7 @@ namespace ModbusDriver2
 
             // The host waits 200 ms longer than the device-side Modbus timeout so the board has
             // time to report back.
-            var reply = comlink.SendMessage(bytes, true, timeoutMs + 200);
-            return reply;
+            return comlink.SendMessage(bytes, true, timeoutMs + 200);
         }
     }
 }
