@@ -68,13 +68,13 @@ namespace ModbusDriver2
             // Each register is masked to its valid bits before BCD decoding, so flag bits above
             // them are dropped.
             int s = DecodeBCD(value[0], 7);
-            int ms = DecodeBCD(value[1], 7);
+            int mm = DecodeBCD(value[1], 7);
             int hh = DecodeBCD(value[2], 6);
             int MM = DecodeBCD(value[5], 5);
             int DD = DecodeBCD(value[4], 6);
             int YY = 2000 + DecodeBCD(value[6], 8);
 
-            return new DateTime(YY, MM, DD, hh, ms, s);
+            return new DateTime(YY, MM, DD, hh, mm, s);
         }
 
         int DecodeBCD(int value, int bits)
