@@ -202,10 +202,9 @@ namespace ModbusApp2
         {
             try
             {
-                var md = Driver.modbus;
                 // The register address is parsed as a byte, so only addresses 0-255 can be entered
                 // here; the timeout is fixed at 1000.
-                var data = md.ReadReg(byte.Parse(txtModbusSlave.Text), byte.Parse(txtModbusAddr.Text), int.Parse(txtModbusLen.Text), int.Parse(txtModbusBaud.Text),1000, chkHoldingReg.IsChecked == true);
+                var data = Driver.modbus.ReadReg(byte.Parse(txtModbusSlave.Text), byte.Parse(txtModbusAddr.Text), int.Parse(txtModbusLen.Text), int.Parse(txtModbusBaud.Text),1000, chkHoldingReg.IsChecked == true);
                 txtModbusData.Text = string.Join(" ", data.Select(x => x.ToString()).ToArray());
             }
             catch

@@ -128,7 +128,7 @@ namespace ModbusApp2
                 {
                     try
                     {
-                        Mode = (DeviceMode)(int)AVR.LoadUInt(stream);
+                        Mode = (DeviceMode)AVR.LoadUInt(stream);
                     }
                     catch
                     {
@@ -473,7 +473,7 @@ namespace ModbusApp2
 
         public string GetLayout()
         {
-            return (DescriptorToLayout(Descriptor));
+            return DescriptorToLayout(Descriptor);
         }
 
 
@@ -518,8 +518,7 @@ namespace ModbusApp2
         {
             try
             {
-                Layout lay = Layout;
-                return (DataTypes.ConvertBytesToValue(this, lay.OrderBytesToLittleEndian(data)));
+                return DataTypes.ConvertBytesToValue(this, Layout.OrderBytesToLittleEndian(data));
             }
             catch
             {
@@ -931,7 +930,7 @@ namespace ModbusApp2
         public static Layout FromByte(byte value, int size)
         {
             Layout result = new Layout(size);
-            int v = ((int)value) & 0xFF;
+            int v = value & 0xFF;
             for (int i = 0; i != 4; i++)
             {
                 result.Positions[i] = ((v >> (i * 2)) & 3);
@@ -999,8 +998,7 @@ namespace ModbusApp2
                 int j = Positions[i];
                 orderedBytes[i] = devOrderedBytes[j];
             }
-            byte[] result = BitConverter.IsLittleEndian ? orderedBytes : orderedBytes.Reverse().ToArray();
-            return result;
+            return BitConverter.IsLittleEndian ? orderedBytes : orderedBytes.Reverse().ToArray();
         }
         public void Save(Stream stream)
         {

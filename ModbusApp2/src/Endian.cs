@@ -9,13 +9,13 @@ namespace ModbusApp2
         {
             // Data is treated as one value, so the whole array is reversed when the orders differ,
             // not per word.
-            return Convert(dataEndianness, global::ModbusApp2.Endianness.Native, data);
+            return Convert(dataEndianness, Endianness.Native, data);
         }
 
         public static Endianness NativeEndianness()
         {
-            if (BitConverter.IsLittleEndian) return ModbusApp2.Endianness.Little;
-            else return ModbusApp2.Endianness.Big;
+            if (BitConverter.IsLittleEndian) return Endianness.Little;
+            else return Endianness.Big;
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace ModbusApp2
             Expanded = true;
 
             rawDataText.Text = Settings.Translate("Raw data");
-            rawPayloadText.Text = Settings.Translate("Raw payload"); ;
+            rawPayloadText.Text = Settings.Translate("Raw payload");
             payloadIntText.Text = Settings.Translate("Interpreted payload");
         }
 
@@ -111,10 +111,8 @@ namespace ModbusApp2
                         sRawPayload = string.Join(" ", x.RawPayload.Select(b => b.ToString("X2")).ToArray());
                     }
 
-                    string sInterpretedPayload = x.InterpretedPayload;
-
                     rawdata.Text = sRawPayload;
-                    values.Text = sInterpretedPayload;
+                    values.Text = x.InterpretedPayload;
                     // A fixed format, so dates here ignore the user's culture, unlike the export.
                     date.Text = x.ReceptionDate.ToString("d.M.yyyy HH:mm:ss");
 

@@ -302,7 +302,7 @@ namespace ModbusApp2
 									// immediately preceding frame must be a read request from the
 									// same slave; otherwise the reply keeps only its raw payload
 									// and no interpreted text.
-									ModbusReadRequest prev_ModbusReadRequest = prevFrame == null ? null : prevFrame as ModbusReadRequest;
+									ModbusReadRequest prev_ModbusReadRequest = prevFrame as ModbusReadRequest;
 									// Slave numbers are compared as nullable bytes, so both must
 									// be present and equal.
 									if (prev_ModbusReadRequest != null && prev_ModbusReadRequest.First != null && prevFrame.Slave == r.Slave && prevFrame.Slave.HasValue)
@@ -364,7 +364,7 @@ namespace ModbusApp2
 										[(int)ModbusFunction.ReadCoilStatus] = JobType.Coil,
 									};
 
-									ModbusReadRequest prev_ModbusReadRequest = prevFrame == null ? null : prevFrame as ModbusReadRequest;
+									ModbusReadRequest prev_ModbusReadRequest = prevFrame as ModbusReadRequest;
 									if (prev_ModbusReadRequest != null
 										&& prev_ModbusReadRequest.First != null
 										&& prev_ModbusReadRequest.Count != null

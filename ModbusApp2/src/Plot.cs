@@ -123,7 +123,7 @@ namespace ModbusApp2
                     // legend creation here.
                     if (!curveEnabled[serie]) return;
 
-                    if (!valuestack.Children.Cast<CurveLegend>().Any<CurveLegend>(x => (int)x.Tag == serie))
+                    if (!valuestack.Children.Cast<CurveLegend>().Any(x => (int)x.Tag == serie))
                     {
                         var legend = new CurveLegend() { ValueName = GetName(serie), Tag = serie, Value = value, Enabled = true };
                         AssignColor(serie);

@@ -212,12 +212,11 @@ namespace ModbusApp2 {
 
         internal Layout GetLayout() {
             if ((DataType)cboDataType.SelectedItem == DataType.Bit)
-                return new Layout(Enumerable.ToArray(Enumerable.Range(0, (parentJob.RegisterCount - 1) / 8 + 1)));
+                return new Layout(Enumerable.Range(0, (parentJob.RegisterCount - 1) / 8 + 1).ToArray());
             int byteCount = DataTypes.GetByteCount((DataType)cboDataType.SelectedItem);
-            Layout layout = Layout.FromReversals(byteCount,
+            return Layout.FromReversals(byteCount,
                 chkReverseRegisters.IsChecked == true,
                 chkReverseBytes.IsChecked == true);
-            return layout;
         }
 
         void addLayout(Layout layout) {
@@ -246,8 +245,6 @@ namespace ModbusApp2 {
                 DeviceConfig_Value_v2 reg = new DeviceConfig_Value_v2();
                 reg.LoadForm(this);
 
-                byte[] data = null;
-                int regOffset = reg.Offset;
                 // Coil and input data come packed eight to a byte, rounded up. 10 bits need 2
                 // bytes, and 8 bits need 1.
                 int byteCount = ((jobv2.RegisterCount - 1) /8 + 1);
@@ -353,7 +350,6 @@ namespace ModbusApp2 {
         }
 
         private void RefreshTestBox() {
-            String valtext = null;
             if (recBytes != null) {
                 if((parentJob as DeviceConfig_Job_v2).Type== JobType.Coil || (parentJob as DeviceConfig_Job_v2).Type == JobType.Input) {
 
@@ -385,11 +381,9 @@ namespace ModbusApp2 {
                     }
                     txbReadoutRaw.Text = measureRecord.ToString();
                     if ((DataType)cboDataType.SelectedItem != DataType.Bit) {
-                        byte[] orderedBytes = null;
-
                         // Bytes are reordered to least significant first before conversion, using
                         // the current checkbox state.
-                        orderedBytes = GetLayout().OrderBytesToLittleEndian(recBytes);
+                        byte[] orderedBytes = GetLayout().OrderBytesToLittleEndian(recBytes);
 
                         txbReadoutOrdered.Text = (Settings.language == ModbusApp2.Language.En ? "Bytes after ordering (LSB->MSB)" : "Byty po seřazení (LSB->MSB)") + ": " + ByteListToString(orderedBytes);
 
@@ -398,7 +392,6 @@ namespace ModbusApp2 {
                         var result = Convert.ToSingle(DataTypes.ConvertBytesToValue(val, orderedBytes));
                         txbReadoutValue.Text = (Settings.language == ModbusApp2.Language.En ? "Value" : "Hodnota") + ": " + result.ToString();
 
-                        Single fVal = Convert.ToSingle(result);
                         string expr = txtExpression.Text;
                         // An empty expression shows the raw value unchanged.
                         if (string.IsNullOrEmpty(expr))
@@ -407,7 +400,7 @@ namespace ModbusApp2 {
                             // Every variable x in the expression, not an x inside a function name,
                             // is replaced with the value text. The invariant culture keeps the
                             // decimal point a period, which NCalc parses.
-                            NCalc.Expression ex = new NCalc.Expression(System.Text.RegularExpressions.Regex.Replace(expr, @"\bx\b", fVal.ToString(CultureInfo.InvariantCulture)));
+                            NCalc.Expression ex = new NCalc.Expression(System.Text.RegularExpressions.Regex.Replace(expr, @"\bx\b", result.ToString(CultureInfo.InvariantCulture)));
                             //evaluate the expression
                             txbReadoutExpression.Text = (Settings.language == ModbusApp2.Language.En ? "Expression result" : "Výsledek výpočtu") + ": " + ex.Evaluate().ToString();
                         } catch {
