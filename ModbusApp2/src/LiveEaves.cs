@@ -144,9 +144,9 @@ namespace ModbusApp2
         {
             // Worked example: 9600 baud, even parity, 1 stop bit gives 9+1+1 = 11 bits of about
             // 104.2 µs, so charTime is about 1146 µs.
-            int extraBits = 9 + (config.BusParity == Parity.None ? 0 : 1) + config.BusStopBits;
+            int charBits = 9 + (config.BusParity == Parity.None ? 0 : 1) + config.BusStopBits;
             double bitTime = 1000000.0 / config.BusBaud;
-            double charTime = extraBits * bitTime;
+            double charTime = charBits * bitTime;
 
             for (int i = 0; i < data.Length; i++)
             {

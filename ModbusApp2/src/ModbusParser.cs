@@ -378,10 +378,10 @@ namespace ModbusApp2
 										// the FrameLength error.
 										for (int idx = 0, bit = 0, byte_offset = 0; idx < prev_ModbusReadRequest.Count.Value; idx++)
 										{											
-											byte bbb = data[3 + byte_offset];
+											byte b = data[3 + byte_offset];
 											// Bits are packed least significant first: item idx
 											// sits in byte idx / 8 at bit idx % 8.
-											bool v = (bbb & (1 << bit)) != 0x00;
+											bool v = (b & (1 << bit)) != 0x00;
 											int absBitOffset = idx + prev_ModbusReadRequest.First.Value;
 											DeviceConfig_Value_v2 defInfo = configValuesEnum.FirstOrDefault(x => x.Slave.Address == r.Slave.Value && x.Job.Type == jobTypes[r.Function.Value] && x.Definition.Offset == absBitOffset)?.Definition as DeviceConfig_Value_v2;
 											if (defInfo != null)
