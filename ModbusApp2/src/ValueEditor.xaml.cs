@@ -248,7 +248,7 @@ namespace ModbusApp2 {
                 // Coil and input data come packed eight to a byte, rounded up. 10 bits need 2
                 // bytes, and 8 bits need 1.
                 int byteCount = ((jobv2.RegisterCount - 1) /8 + 1);
-                byte jobType = jobv2.Type == JobType.Coil ? (byte)1 : (byte)2;
+                byte jobType = jobv2.Type == JobType.Coil ? (byte)ModbusFunction.ReadCoilStatus : (byte)ModbusFunction.ReadInputStatus;
                 // Read request frame: slave, function 1 (coils) or 2 (inputs), start address and
                 // count, each high byte first.
                 List<byte> request = new List<byte>(new byte[]{ 
