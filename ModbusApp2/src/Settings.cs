@@ -11,28 +11,20 @@ namespace ModbusApp2
     {
         /// <summary>
         /// Remove followed by Add replaces the key whether or not it existed. RefreshSection makes
-        /// the next GetSetting read the saved value rather than the cached one. The finally block
-        /// catches nothing, so a failure throws instead of returning false.
+        /// the next GetSetting read the saved value rather than the cached one. A failure throws
+        /// instead of returning false.
         /// </summary>
         public static bool SetSetting(String Key, String Value)
         {
-            bool result = false;
-            try
-            {
-                Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
-                config.AppSettings.Settings.Remove(Key);
-                var kvElem = new KeyValueConfigurationElement(Key, Value);
-                config.AppSettings.Settings.Add(kvElem);
-                config.Save(ConfigurationSaveMode.Modified);
+            config.AppSettings.Settings.Remove(Key);
+            var kvElem = new KeyValueConfigurationElement(Key, Value);
+            config.AppSettings.Settings.Add(kvElem);
+            config.Save(ConfigurationSaveMode.Modified);
 
-                ConfigurationManager.RefreshSection("appSettings");
-                result = true;
-            }
-            finally
-            {
-            }
-            return result;
+            ConfigurationManager.RefreshSection("appSettings");
+            return true;
         }
 
         /// <summary>
@@ -222,21 +214,11 @@ namespace ModbusApp2
             }
         }
         /// <summary>
-        /// Returns null when the key is absent. The finally block is empty, so configuration errors
-        /// propagate to the caller.
+        /// Returns null when the key is absent. Configuration errors propagate to the caller.
         /// </summary>
         public static String GetSetting(String Key)
         {
-            string result = null;
-
-            try
-            {
-                result = ConfigurationManager.AppSettings[Key];
-            }
-            finally
-            {
-            }
-            return result;
+            return ConfigurationManager.AppSettings[Key];
         }
     }
 }
