@@ -11,7 +11,7 @@ using ModbusDriver2;
 namespace ModbusApp2
 {
     /// <summary>
-    /// Interaction logic for LiveEaves.xaml
+    /// Interaction logic for LiveEavesWindow.xaml
     /// </summary>
     public partial class LiveEavesWindow : Window
     {
